@@ -11,7 +11,7 @@ using System.Windows.Forms;
 internal static class OfficeStart
 {
     private const string SetupHash =
-        "50FACF295F357D8230B4D50678536148E32F34B4AC33387269D5A72C93FF810A";
+        "0FABD6C52CE4B8E0B9A4859E6954C90A668ADB840885ADA61BB3F256489293FB";
 
     private static readonly Dictionary<string, string>
         ConfigurationHashes = new Dictionary<string, string>(
@@ -19,38 +19,38 @@ internal static class OfficeStart
     {
         {
             "configuration-deutsch.xml",
-            "984D65B69A4E712EE0897A2EA35EDFFF" +
-            "41D716B7C877CE528AE0A93EB24C6407"
+            "95E90816D1360756BFA51EBE13F9E716" +
+            "54543B1F784E6E9B1C8DBCAA2A06F476"
         },
         {
             "configuration-ellinika.xml",
-            "9E0EE76D1366DDA94A79E7CC8CB13F69" +
-            "DA2D4B28EC248F1829A49DE197AFCEFC"
+            "7D6F52A4666E3ADFBEC6FEFED2297397" +
+            "586D07D55ED8880E18A04DD06776946D"
         },
         {
             "configuration-english.xml",
-            "020173135D9C1A1B1A4FD14EA5605B28" +
-            "0DBC7802F6022BE8B4C1E4B58AD2607E"
+            "15C4C49F3F8B7A9C7C51FB98CFC063F0" +
+            "1E8E9060F91C82692AE68FE130725C4F"
         },
         {
             "configuration-espanol.xml",
-            "325E463E1B3C4922089AB02992AF0503" +
-            "DB757549940F97CEA75AAEE3B8F4833F"
+            "B60EE2473D0A36DA4A91664CEC1F47C9" +
+            "F8F332A147E1DB90D112AFF44D56F950"
         },
         {
             "configuration-italiano.xml",
-            "FA70132C5C431C7491006DB07B189F4C" +
-            "B988560D7881A41E3B3450D820F26789"
+            "7C8FB77BCAEA35E75FF052928ABB6048" +
+            "701A16A0B4AE05DA33F9C4F2FB1651BD"
         },
         {
             "configuration.xml",
-            "35FABE6A19BC9F06C747AF6418B89CE6" +
-            "46DA36A038D63A3AA424D6696C5091C5"
+            "F2832909BC217697F3EFA51809B21AAE" +
+            "F90505408D7CA12F490BB433BBBE92B3"
         },
         {
             "entfernen.xml",
-            "422E0F53936E031F3F58CF7C83C260CC" +
-            "1085C7FE3FE0AF5FABA345FDCFEBBDE5"
+            "DE7619C914B74325FA1179316F0F02AF" +
+            "C3B5EFCDF567B5E56A117F09E1F584EB"
         }
     };
 
